@@ -8,12 +8,22 @@ namespace ITMultiTool.Models
     /// </summary>
     public enum WipeAlgorithm
     {
-        Zero,
-        RandomSingle,
-        Nist,
-        Dod3Pass,
-        Dod7Pass,
-        Gutmann35
+        QuickZero,
+        CryptoRandom,
+        NistClear,
+        DoD_3Pass,
+        NistPurge,
+        Gutmann
+    }
+
+    /// <summary>
+    /// What the sanitizer wipes: a whole disk, one volume, or a file or folder.
+    /// </summary>
+    public enum TargetMode
+    {
+        PhysicalDrive,
+        Partition,
+        FileFolder
     }
 
     public class WipeAlgorithmItem

@@ -41,3 +41,6 @@ public sealed record SigcheckResult
     public string Sha256 { get; init; } = string.Empty;
     public string VirusTotal { get; init; } = string.Empty;
 }
+
+/// <summary>Exit code and captured output of one Sysinternals command-line run.</summary>
+public sealed record SysinternalsCliResult(int ExitCode, string Output, string Error);

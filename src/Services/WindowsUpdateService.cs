@@ -107,7 +107,7 @@ public class WindowsUpdateService : IWindowsUpdateService
         }, cancellationToken);
     }
 
-    public (bool? Pending, string? Reason) CheckRebootPending()
+    public (bool? RebootRequired, string? ReasonKindLabel) CheckRebootPending()
     {
         try
         {

@@ -228,7 +228,7 @@ public partial class SoftwareAndDriversViewModel : ObservableObject
         {
             // Runs with elevation, so a declined consent prompt or a missing executable ends up in
             // the catch and is reported as a toast instead of crashing.
-            _sysinternalsService.LaunchGuiTool("procexp64.exe", null, elevated: true);
+            _sysinternalsService.LaunchGuiTool("procexp64.exe", null, asAdmin: true);
             _toastNotifier("Launched Process Explorer (Elevated)");
         }
         catch (Exception ex)
@@ -241,7 +241,7 @@ public partial class SoftwareAndDriversViewModel : ObservableObject
     {
         try
         {
-            _sysinternalsService.LaunchGuiTool("autoruns64.exe", null, elevated: true);
+            _sysinternalsService.LaunchGuiTool("autoruns64.exe", null, asAdmin: true);
             _toastNotifier("Launched Autoruns (Elevated Startup Inspector)");
         }
         catch (Exception ex)
@@ -254,7 +254,7 @@ public partial class SoftwareAndDriversViewModel : ObservableObject
     {
         try
         {
-            _sysinternalsService.LaunchGuiTool("procmon64.exe", null, elevated: true);
+            _sysinternalsService.LaunchGuiTool("procmon64.exe", null, asAdmin: true);
             _toastNotifier("Launched Process Monitor (Procmon)");
         }
         catch (Exception ex)
