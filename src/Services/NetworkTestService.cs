@@ -16,6 +16,16 @@ namespace ITMultiTool.Services
         private const int PingCount = 4;
         private const int TimeoutMs = 2500;
 
+        private readonly ISettingsService _settingsService;
+
+        /// <summary>
+        /// The internet probe targets are read from the settings at each run.
+        /// </summary>
+        public NetworkTestService(ISettingsService settingsService)
+        {
+            _settingsService = settingsService;
+        }
+
         public async Task<NetworkTestOverallResult> RunTestsAsync(
             string? gatewayIp,
             string? dnsIp,
@@ -103,12 +113,14 @@ namespace ITMultiTool.Services
             };
         }
 
-        private static async Task<TargetTestResult> TestInternetAsync(CancellationToken cancellationToken)
+        private async Task<TargetTestResult> TestInternetAsync(CancellationToken cancellationToken)
         {
+            var settings = _settingsService.Current;
+
             // The ICMP probe and the name resolution start together, so the internet test takes
             // about as long as the slower of the two.
-            var pingTask = PingTargetAsync("1.1.1.1", cancellationToken);
-            var dnsResolveTask = ResolveDnsAsync("dns.google", cancellationToken);
+            var pingTask = PingTargetAsync(settings.InternetPingTarget, cancellationToken);
+            var dnsResolveTask = ResolveDnsAsync(settings.InternetDnsLookupHost, cancellationToken);
 
             await Task.WhenAll(pingTask, dnsResolveTask).ConfigureAwait(false);
 
@@ -117,7 +129,7 @@ namespace ITMultiTool.Services
 
             if (!pingOk && !cancellationToken.IsCancellationRequested)
             {
-                var (pingOk2, lost2, avgMs2) = await PingTargetAsync("8.8.8.8", cancellationToken).ConfigureAwait(false);
+                var (pingOk2, lost2, avgMs2) = await PingTargetAsync(settings.InternetPingFallbackTarget, cancellationToken).ConfigureAwait(false);
                 if (pingOk2)
                 {
                     pingOk = true;
@@ -128,7 +140,7 @@ namespace ITMultiTool.Services
 
             if (!dnsOk && !cancellationToken.IsCancellationRequested)
             {
-                dnsOk = await ResolveDnsAsync("microsoft.com", cancellationToken).ConfigureAwait(false);
+                dnsOk = await ResolveDnsAsync(settings.InternetDnsLookupFallbackHost, cancellationToken).ConfigureAwait(false);
             }
 
             // Either ICMP or DNS success counts as reachable, so a network that blocks ping still
@@ -145,7 +157,7 @@ namespace ITMultiTool.Services
             return new TargetTestResult
             {
                 TargetName = "Internet Reachability",
-                TargetAddress = "1.1.1.1 / dns.google",
+                TargetAddress = $"{settings.InternetPingTarget} / {settings.InternetDnsLookupHost}",
                 IsTested = true,
                 IsSkipped = false,
                 IsSuccess = success,

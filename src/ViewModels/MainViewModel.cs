@@ -110,7 +110,8 @@ public partial class MainViewModel : ObservableObject
         IQuickActionService quickActionService,
         IDiskWipeService diskWipeService,
         IInventoryService inventoryService,
-        ISysinternalsService sysinternalsService)
+        ISysinternalsService sysinternalsService,
+        ISpeedtestService speedtestService)
     {
         _settingsService = settingsService;
         _startupService = startupService;
@@ -136,7 +137,7 @@ public partial class MainViewModel : ObservableObject
         UpdatesTab = new UpdatesViewModel(updateService, hardwareService, wingetService, ShowToast);
         // The tools tab gets the shortcut, copy and export actions of this view model as
         // callbacks, so those tool buttons behave the same as the main commands.
-        ToolsTab = new ToolsViewModel(quickActionService, settingsService, adapterService, sysinternalsService, ShowToast, RunNetworkTestsShortcut, CopyAll, Export);
+        ToolsTab = new ToolsViewModel(quickActionService, settingsService, adapterService, sysinternalsService, speedtestService, ShowToast, RunNetworkTestsShortcut, CopyAll, Export);
         SanitizerTab = new SanitizerViewModel(diskWipeService, ShowToast);
         SoftwareTab = new SoftwareAndDriversViewModel(inventoryService, sysinternalsService, ShowToast);
 

@@ -19,6 +19,7 @@ namespace ITMultiTool.ViewModels
         private readonly ISettingsService _settingsService;
         private readonly INetworkAdapterService _adapterService;
         private readonly ISysinternalsService _sysinternalsService;
+        private readonly ISpeedtestService _speedtestService;
         private readonly Action<string> _toastNotifier;
         private readonly Action _runNetworkTestsShortcut;
         private readonly Action _copyAllAction;
@@ -71,16 +72,26 @@ namespace ITMultiTool.ViewModels
         [ObservableProperty]
         private bool _isSysmonRunning;
 
+        // Speed test CLI
+        [ObservableProperty]
+        private string _speedtestStatus = "Ready to run the speed test CLI.";
+
+        /// <summary>
+        /// The settings' history, newest first; rebuilt after each run or clear.
+        /// </summary>
+        public ObservableCollection<SpeedtestRecord> SpeedtestHistory { get; } = new();
+
         /// <summary>
         /// The constructor fills the adapter list and reads the Sysmon state right away, so both
         /// are populated before the view first binds.
         /// </summary>
-        public ToolsViewModel(IQuickActionService quickActionService, ISettingsService settingsService, INetworkAdapterService adapterService, ISysinternalsService sysinternalsService, Action<string> toastNotifier, Action runNetworkTestsShortcut, Action copyAllAction, Action exportAction)
+        public ToolsViewModel(IQuickActionService quickActionService, ISettingsService settingsService, INetworkAdapterService adapterService, ISysinternalsService sysinternalsService, ISpeedtestService speedtestService, Action<string> toastNotifier, Action runNetworkTestsShortcut, Action copyAllAction, Action exportAction)
         {
             _quickActionService = quickActionService;
             _settingsService = settingsService;
             _adapterService = adapterService;
             _sysinternalsService = sysinternalsService;
+            _speedtestService = speedtestService;
             _toastNotifier = toastNotifier;
             _runNetworkTestsShortcut = runNetworkTestsShortcut;
             _copyAllAction = copyAllAction;
@@ -90,6 +101,51 @@ namespace ITMultiTool.ViewModels
             // LoadAdapters, so it cannot stop the Sysmon check.
             LoadAdapters();
             CheckSysmonStatus();
+            LoadSpeedtestHistory();
+        }
+
+        /// <summary>
+        /// Runs the speed test CLI; the generated cancel command stops it. Without the CLI its
+        /// download page is opened instead.
+        /// </summary>
+        [RelayCommand(IncludeCancelCommand = true)]
+        public async Task RunSpeedtestAsync(CancellationToken cancellationToken)
+        {
+            if (!_speedtestService.IsCliInstalled())
+            {
+                _speedtestService.OpenDownloadPage();
+                SpeedtestStatus = "Speed test CLI not installed.";
+                _toastNotifier("Speed test CLI not found — opening its download page");
+                return;
+            }
+
+            var progress = new Progress<string>(msg => SpeedtestStatus = msg);
+            var record = await _speedtestService.RunSpeedtestAsync(progress, cancellationToken);
+            if (record == null)
+            {
+                SpeedtestStatus = cancellationToken.IsCancellationRequested ? "Speed test cancelled." : "Speed test failed.";
+                _toastNotifier(SpeedtestStatus);
+                return;
+            }
+
+            _settingsService.AppendSpeedtestRecord(record);
+            LoadSpeedtestHistory();
+            SpeedtestStatus = $"Down {record.DownloadMbps:F1} Mbps, Up {record.UploadMbps:F1} Mbps, Ping {record.PingMs:F0} ms";
+            _toastNotifier($"Speed test: {SpeedtestStatus}");
+        }
+
+        [RelayCommand]
+        public void ClearSpeedtestHistory()
+        {
+            _settingsService.ClearSpeedtestHistory();
+            LoadSpeedtestHistory();
+        }
+
+        private void LoadSpeedtestHistory()
+        {
+            SpeedtestHistory.Clear();
+            foreach (var record in _settingsService.Current.SpeedtestHistory)
+                SpeedtestHistory.Add(record);
         }
 
         [RelayCommand]

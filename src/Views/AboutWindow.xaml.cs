@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace ITMultiTool.Views;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow(string version)
+    {
+        InitializeComponent();
+        VersionText.Text = $"Version {version}";
+    }
+}
