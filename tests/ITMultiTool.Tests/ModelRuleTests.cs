@@ -13,4 +13,25 @@ public class ModelRuleTests
     {
         Assert.Equal(expected, UptimeInfo.FormatTimeSpan(new TimeSpan(days, hours, minutes, 0)));
     }
+
+    [Fact]
+    public void DiskInfo_ZeroSizeVolumeHasZeroPercentages()
+    {
+        var disk = new DiskInfo { DriveLetter = "E:", TotalBytes = 0, FreeBytes = 0 };
+
+        Assert.Equal(0, disk.UsedPercent);
+        Assert.Equal(0, disk.FreePercent);
+        Assert.Equal("E:", disk.DisplayName);
+    }
+
+    [Fact]
+    public void DiskInfo_ComputesGibibytesAndPercentages()
+    {
+        var disk = new DiskInfo { DriveLetter = "C:", VolumeLabel = "System", TotalBytes = 4L << 30, FreeBytes = 1L << 30 };
+
+        Assert.Equal("C: (System)", disk.DisplayName);
+        Assert.Equal(75, disk.UsedPercent);
+        Assert.Equal(3, disk.UsedGb);
+        Assert.Equal($"{1.0:F1} GB free of {4.0:F1} GB", disk.SpaceSummary);
+    }
 }
