@@ -9,7 +9,7 @@ namespace ITMultiTool.Tests;
 /// The speed test job runs through the real SpeedtestService against a stand-in CLI written
 /// where the service looks for it (beside the program), since the real CLI reaches the internet.
 /// </summary>
-[Collection("Settings")]
+[Collection(SettingsTests.Collection)]
 public class SpeedtestTests : IDisposable
 {
     private const string SampleJson =

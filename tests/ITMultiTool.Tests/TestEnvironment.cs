@@ -15,5 +15,6 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataHome, recursive: true);
     }
 }
