@@ -76,15 +76,13 @@ public class HardwareService : IHardwareService
         }
         catch { }
 
-        string boardSerial = "Unknown";
         try
         {
-            var board = Query("root\\cimv2", "SELECT Manufacturer, Product, SerialNumber FROM Win32_BaseBoard").FirstOrDefault();
+            var board = Query("root\\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard").FirstOrDefault();
             if (board is not null)
             {
                 string name = $"{board.GetValueOrDefault("Manufacturer")} {board.GetValueOrDefault("Product")}".Trim();
                 if (name.Length > 0) specs.Motherboard = name;
-                boardSerial = CleanSerial(board.GetValueOrDefault("SerialNumber") ?? "");
             }
         }
         catch { }
@@ -101,8 +99,6 @@ public class HardwareService : IHardwareService
             }
         }
         catch { }
-        // Self-built PCs often leave the system serial blank but keep the board's.
-        if (specs.SerialNumber == "Unknown") specs.SerialNumber = boardSerial;
 
         try
         {
