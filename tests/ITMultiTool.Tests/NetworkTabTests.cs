@@ -12,7 +12,7 @@ namespace ITMultiTool.Tests;
 /// The toggle saves the shared settings file, so this class shares a collection with the other
 /// settings tests.
 /// </summary>
-[Collection("Settings file")]
+[Collection(SettingsTests.Collection)]
 public class NetworkTabTests
 {
     /// <summary>Answers at once with a documentation address, so the tab's lookup ends in the constructor.</summary>
