@@ -9,4 +9,6 @@ public partial class AboutWindow : Window
         InitializeComponent();
         VersionText.Text = $"Version {version}";
     }
+
+    private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
 }
