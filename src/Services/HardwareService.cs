@@ -240,7 +240,7 @@ public class HardwareService : IHardwareService
     /// <summary>SMBIOS memory type codes of the generations still in service.</summary>
     private static string? MemoryTypeName(int code) => code switch
     {
-        20 => "DDR", 21 => "DDR2", 24 => "DDR3", 26 => "DDR4", 29 => "LPDDR3",
+        18 => "DDR", 19 => "DDR2", 24 => "DDR3", 26 => "DDR4", 29 => "LPDDR3",
         30 => "LPDDR4", 34 => "DDR5", 35 => "LPDDR5", _ => null
     };
 }
