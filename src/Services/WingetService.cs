@@ -93,7 +93,7 @@ public class WingetService : IWingetService
     }
 
     /// <summary>The scan's status line for the number of upgrades found.</summary>
-    public static string DescribeUpgrades(int count) => count switch
+    private static string DescribeUpgrades(int count) => count switch
     {
         0 => "All apps are up to date",
         1 => "1 app upgrade available",
@@ -106,7 +106,7 @@ public class WingetService : IWingetService
     /// and the summary lines after the rows are skipped; the rows end at the first line that does
     /// not line up with the columns.
     /// </summary>
-    public static List<WingetAppItem> ParseUpgradeTable(string output)
+    private static List<WingetAppItem> ParseUpgradeTable(string output)
     {
         var apps = new List<WingetAppItem>();
         var lines = output.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
