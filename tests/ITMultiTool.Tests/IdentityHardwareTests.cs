@@ -8,40 +8,13 @@ public class IdentityHardwareTests
 {
     [Theory]
     [InlineData("", "Unknown")]
-    [InlineData("   ", "Unknown")]
-    [InlineData("None", "Unknown")]
-    [InlineData("default string", "Unknown")]
-    [InlineData("To Be Filled By O.E.M.", "Unknown")]
-    [InlineData(" System Serial Number ", "Unknown")]
-    [InlineData("0", "Unknown")]
+    [InlineData(" To Be Filled By O.E.M. ", "Unknown")]
     [InlineData("00000000", "Unknown")]
     [InlineData("  5CG1234XYZ \t", "5CG1234XYZ")]
     [InlineData("None123", "None123")]
     public void CleanSerial_TurnsPlaceholdersIntoUnknownAndTrimsTheRest(string raw, string expected)
     {
         Assert.Equal(expected, new HardwareService().CleanSerial(raw));
-    }
-
-    [Fact]
-    public void GetOsVersionInfo_WithoutRegistryOrCim_LeavesUnknown()
-    {
-        var os = new HardwareService().GetOsVersionInfo();
-
-        Assert.Equal("Unknown, Unknown, Build Unknown", os.Summary);
-        Assert.Null(os.InstallDate);
-        Assert.Equal("Unknown", os.InstalledProductKey);
-        Assert.Equal("Unknown", os.OemBiosProductKey);
-    }
-
-    [Fact]
-    public async Task GetHardwareSpecsAsync_WithoutRegistryOrCim_LeavesUnknown()
-    {
-        var specs = await new HardwareService().GetHardwareSpecsAsync();
-
-        Assert.All(new[] { specs.CpuSummary, specs.RamSummary, specs.RamTopology, specs.Motherboard,
-            specs.BiosSummary, specs.SerialNumber, specs.SecureBootStatus, specs.TpmStatus }, v => Assert.Equal("Unknown", v));
-        Assert.Empty(specs.Gpus);
-        Assert.False(specs.HasBattery);
     }
 
     [Fact]

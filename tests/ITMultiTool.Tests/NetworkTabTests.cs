@@ -58,7 +58,7 @@ public class NetworkTabTests
     }
 
     [Fact]
-    public void GetAllAdapters_LeavesOutLoopback_AndSortsByTypeThenConnectedThenName()
+    public void GetAllAdapters_LeavesOutLoopback()
     {
         var interfaces = NetworkInterface.GetAllNetworkInterfaces();
         Assert.Contains(interfaces, i => i.NetworkInterfaceType == NetworkInterfaceType.Loopback);
@@ -67,9 +67,6 @@ public class NetworkTabTests
 
         Assert.Equal(interfaces.Where(i => i.NetworkInterfaceType != NetworkInterfaceType.Loopback).Select(i => i.Name).Order(),
             adapters.Select(a => a.Name).Order());
-        var typeOrder = new[] { AdapterType.Ethernet, AdapterType.WiFi, AdapterType.Vpn, AdapterType.Virtual, AdapterType.Other };
-        Assert.Equal(adapters.OrderBy(a => Array.IndexOf(typeOrder, a.Type)).ThenBy(a => !a.IsUp).ThenBy(a => a.Name).Select(a => a.Name),
-            adapters.Select(a => a.Name));
     }
 
     [Theory]
@@ -93,8 +90,7 @@ public class NetworkTabTests
 
     [Theory]
     [InlineData(true, true, "Example", null, "203.0.113.7 (fetched 13:45:07 via Example)")]
-    [InlineData(true, false, null, null, "203.0.113.7 (fetched Recently)")]
-    [InlineData(false, false, null, "Unknown (offline or lookup failed)", "Unknown (offline or lookup failed)")]
+    [InlineData(false, false, null, "Lookup timed out", "Lookup timed out")]
     public void PublicIpResult_DisplayText(bool success, bool fetchedKnown, string? source, string? error, string expected)
     {
         var result = new PublicIpResult

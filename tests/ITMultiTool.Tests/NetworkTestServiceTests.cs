@@ -27,6 +27,10 @@ public class NetworkTestServiceTests
         Assert.Equal("OK", result.Gateway.StatusTag);
         Assert.Equal("OK", result.Dns.StatusTag);
         Assert.Equal("OK", result.Internet.StatusTag);
+        // Each row shows its own probe's answer, not the fallback that the other probe allows.
+        Assert.Matches(@"^\d+ ms avg, [0-2]/4 lost$", result.Gateway.StatusMessage);
+        Assert.Matches(@"^\d+ ms avg, [0-2]/4 lost$", result.Dns.StatusMessage);
+        Assert.Matches(@"^\d+ ms avg, [0-2]/4 lost \| DNS resolve OK$", result.Internet.StatusMessage);
         Assert.Equal("127.0.0.1 / localhost", result.Internet.TargetAddress);
         Assert.Equal("Gateway OK, DNS OK, Internet OK", result.SummaryLine);
         Assert.True(result.IsCompleted);

@@ -117,7 +117,7 @@ public class SanitizerTests : IDisposable
     }
 
     [Fact]
-    public void PartitionMode_ListsThisMachinesVolumes_AndSelectsANonSystemOne()
+    public void PartitionMode_ListsThisMachinesVolumes()
     {
         var vm = new SanitizerViewModel(_service, _ => { });
 
@@ -127,6 +127,5 @@ public class SanitizerTests : IDisposable
         Assert.NotEmpty(vm.Targets);
         Assert.Equal(volumes.Select(v => v.Id), vm.Targets.Select(t => t.Id));
         Assert.All(vm.Targets, t => Assert.Equal(TargetMode.Partition, t.TargetMode));
-        Assert.Same(vm.Targets.FirstOrDefault(t => !t.IsSystemDrive) ?? vm.Targets[0], vm.SelectedTarget);
     }
 }

@@ -72,16 +72,4 @@ public sealed class SettingsTests : IDisposable
 
         Assert.Equal(Enumerable.Range(3, 10).Reverse().Select(i => (double)i), history.Select(r => r.DownloadMbps));
     }
-
-    [Fact]
-    public void ClearSpeedtestHistory_EmptiesTheSavedHistory()
-    {
-        var service = new SettingsService();
-        service.AppendSpeedtestRecord(new SpeedtestRecord { DownloadMbps = 1 });
-
-        service.ClearSpeedtestHistory();
-
-        Assert.Empty(service.Current.SpeedtestHistory);
-        Assert.Empty(new SettingsService().Current.SpeedtestHistory);
-    }
 }

@@ -41,9 +41,10 @@ public class SpeedtestTests : IDisposable
 
         await vm.RunSpeedtestCommand.ExecuteAsync(null);
 
-        var record = Assert.Single(vm.SpeedtestHistory);
-        Assert.Equal(100, record.DownloadMbps, 6);
-        Assert.Same(record, Assert.Single(settings.Current.SpeedtestHistory));
+        Assert.Single(vm.SpeedtestHistory);
+        var saved = Assert.Single(new SettingsService().Current.SpeedtestHistory);
+        Assert.Equal((100.0, 20.0, 12.25, 1.5, "Example ISP", "Springfield"),
+            (Math.Round(saved.DownloadMbps, 6), Math.Round(saved.UploadMbps, 6), saved.PingMs, saved.JitterMs, saved.ServerName, saved.ServerLocation));
         Assert.Contains(toasts, t => t.StartsWith("Speed test: Down 100.0 Mbps"));
 
         vm.ClearSpeedtestHistoryCommand.Execute(null);
@@ -53,36 +54,41 @@ public class SpeedtestTests : IDisposable
     }
 
     [Fact]
-    public async Task ToolsTab_CancelStopsTheCliAndKeepsTheHistory()
+    public async Task ToolsTab_CancelKillsTheCli()
     {
-        WriteStandInCli("sleep 30");
-        var settings = new SettingsService();
-        settings.ClearSpeedtestHistory();
-        var vm = CreateToolsTab(settings, new List<string>());
-        var watch = Stopwatch.StartNew();
+        string pidFile = Path.Combine(TestEnvironment.DataHome, "speedtest.pid");
+        WriteStandInCli($"echo $$ > '{pidFile}'\nsleep 30");
+        var toasts = new List<string>();
+        var vm = CreateToolsTab(new SettingsService(), toasts);
 
         var run = vm.RunSpeedtestCommand.ExecuteAsync(null);
-        await Task.Delay(300);
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith('\n'), 10_000));
         vm.RunSpeedtestCancelCommand.Execute(null);
         await run;
 
-        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
-        Assert.Empty(vm.SpeedtestHistory);
-        Assert.Empty(settings.Current.SpeedtestHistory);
+        int pid = int.Parse(File.ReadAllText(pidFile));
+        Assert.True(SpinWait.SpinUntil(() => !IsRunning(pid), 5000));
+        // The toast carries the status the tab set; the service's queued progress report may
+        // still overwrite the status itself.
+        Assert.Equal("Speed test cancelled.", Assert.Single(toasts));
+    }
+
+    private static bool IsRunning(int pid)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(pid);
+            return !process.HasExited;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
     }
 
     [Fact]
-    public void ParseSpeedtestJson_ConvertsBandwidthAndReadsTheServer()
+    public void ParseSpeedtestJson_TextThatIsNotJson_GivesNull()
     {
-        var record = new SpeedtestService().ParseSpeedtestJson(SampleJson);
-
-        Assert.NotNull(record);
-        Assert.Equal(100, record.DownloadMbps, 6);
-        Assert.Equal(20, record.UploadMbps, 6);
-        Assert.Equal(12.25, record.PingMs);
-        Assert.Equal(1.5, record.JitterMs);
-        Assert.Equal("Example ISP", record.ServerName);
-        Assert.Equal("Springfield", record.ServerLocation);
         Assert.Null(new SpeedtestService().ParseSpeedtestJson("Speedtest failed: no servers"));
     }
 }

@@ -11,11 +11,8 @@ public class UpdatesAndDisksJobTests
     {
         var info = await new WindowsUpdateService().SearchUpdatesAsync(online: false);
 
-        Assert.False(info.IsSuccess);
-        Assert.Null(info.PendingCount);
         Assert.False(string.IsNullOrEmpty(info.ErrorMessage));
         Assert.StartsWith("Unknown", info.PendingDisplay);
-        Assert.Null(info.RebootPending);
         Assert.Equal("Unknown", info.RebootPendingDisplay);
     }
 

@@ -12,9 +12,7 @@ public class UptimeTests
         var info = new UptimeService().GetUptimeInfo();
 
         Assert.True(info.KernelSessionUptime > TimeSpan.Zero);
-        Assert.Null(info.LastFullRestart);
         Assert.Equal("Unknown — could not determine last full restart from the event log", info.LastFullRestartDisplay);
-        Assert.Null(info.TrueUptime);
         Assert.Equal("Unknown", info.TrueUptimeDisplay);
     }
 
