@@ -18,12 +18,6 @@ public class SpeedtestTests : IDisposable
 
     private readonly string _cliPath = Path.Combine(AppContext.BaseDirectory, "speedtest.exe");
 
-    private void WriteStandInCli(string body)
-    {
-        File.WriteAllText(_cliPath, "#!/bin/sh\n" + body + "\n");
-        File.SetUnixFileMode(_cliPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-    }
-
     public void Dispose() => File.Delete(_cliPath);
 
     private static ToolsViewModel CreateToolsTab(ISettingsService settings, List<string> toasts) =>
@@ -33,7 +27,7 @@ public class SpeedtestTests : IDisposable
     [Fact]
     public async Task ToolsTab_RunsTheCliSavesTheResultAndClearsTheHistory()
     {
-        WriteStandInCli($"echo '{SampleJson}'");
+        TestEnvironment.WriteShellScript(_cliPath, $"echo '{SampleJson}'");
         var settings = new SettingsService();
         settings.ClearSpeedtestHistory();
         var toasts = new List<string>();
@@ -57,7 +51,7 @@ public class SpeedtestTests : IDisposable
     public async Task ToolsTab_CancelKillsTheCli()
     {
         string pidFile = Path.Combine(TestEnvironment.DataHome, "speedtest.pid");
-        WriteStandInCli($"echo $$ > '{pidFile}'\nsleep 30");
+        TestEnvironment.WriteShellScript(_cliPath, $"echo $$ > '{pidFile}'\nsleep 30");
         var toasts = new List<string>();
         var vm = CreateToolsTab(new SettingsService(), toasts);
 

@@ -21,13 +21,10 @@ public sealed class SysinternalsTests : IDisposable
 
     private void WriteTool(string toolFileName, string output)
     {
-        Directory.CreateDirectory(ToolFolder);
         string path = Path.Combine(ToolFolder, toolFileName);
         string octal = string.Concat(Encoding.Unicode.GetBytes(output).Select(b => "\\" + Convert.ToString(b, 8).PadLeft(3, '0')));
         _written.Add(path);
-        File.WriteAllText(path, "#!/bin/sh\nprintf '" + octal + "'\n");
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        TestEnvironment.WriteShellScript(path, "printf '" + octal + "'");
     }
 
     [Fact]

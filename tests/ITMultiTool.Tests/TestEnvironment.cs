@@ -17,4 +17,16 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataHome, recursive: true);
     }
+
+    /// <summary>
+    /// Writes an executable shell script at a Windows tool's path, so the service under test runs
+    /// it in the tool's place (on Linux, where the real tools do not exist).
+    /// </summary>
+    public static void WriteShellScript(string path, string body)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
 }

@@ -29,9 +29,7 @@ public class WingetTests : IDisposable
             "7-Zip 23.01 (x64)                7zip.7zip                      23.01          24.08          winget\r\n" +
             "Notepad++ (64-bit x64)           Notepad++.Notepad++            < 8.6.0        8.6.9          winget\r\n" +
             "3 upgrades available.\r\n";
-        Directory.CreateDirectory(Path.GetDirectoryName(StandInPath)!);
-        File.WriteAllText(StandInPath, "#!/bin/sh\nprintf '%s' '" + output + "'\n");
-        File.SetUnixFileMode(StandInPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        TestEnvironment.WriteShellScript(StandInPath, "printf '%s' '" + output + "'");
 
         var result = await new WingetService().ScanUpgradesAsync();
 
