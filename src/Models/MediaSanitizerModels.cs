@@ -118,7 +118,10 @@ namespace ITMultiTool.Models
         public string ToFormattedReport()
         {
             // EndTime is labelled UTC but formatted as-is, so it must already hold a UTC value for
-            // the label to be true.
+            // the label to be true. The checksum and erasure claims are made only for a success
+            // that carries a digest, so a failed run's report cannot read as a certificate.
+            bool verified = Status == "SUCCESS / VERIFIED" && !string.IsNullOrEmpty(VerificationHash);
+            bool succeeded = Status.StartsWith("SUCCESS", StringComparison.Ordinal) && !string.IsNullOrEmpty(VerificationHash);
             return $@"======================================================================
                 CERTIFICATE OF SANITIZATION
 ======================================================================
@@ -139,15 +142,16 @@ Capacity       : {CapacityBytes:N0} bytes ({CapacityBytes / 1073741824.0:F1} GB)
 Standard       : {AlgorithmName}
 Start Time     : {StartTime:yyyy-MM-dd HH:mm:ss}
 End Time       : {EndTime:yyyy-MM-dd HH:mm:ss}
-Duration       : {Duration:hh\:mm\:ss}
+Duration       : {(int)Duration.TotalHours:00}:{Duration:mm\:ss}
 Overwritten    : {BytesOverwritten:N0} bytes
-Verification   : SHA-256 Checksum Verified
+Verification   : {(verified ? "SHA-256 Checksum Verified" : "Not verified")}
 SHA-256 Digest : {VerificationHash}
 Notes          : {Notes}
 
 ======================================================================
-Certified by IT Multi-Tool Media Sanitizer Engine. All data on target
-has been permanently overwritten and rendered irrecoverable.
+{(succeeded ? @"Certified by IT Multi-Tool Media Sanitizer Engine. All data on target
+has been permanently overwritten and rendered irrecoverable." : @"The sanitization did not succeed. Data on target may still be
+recoverable; this report certifies nothing.")}
 ======================================================================";
         }
     }

@@ -272,7 +272,10 @@ public partial class SanitizerViewModel : ObservableObject
                 LastCertificate = certificate;
                 CertificateText = certificate.ToFormattedReport();
                 HasCertificate = true;
-                _toastNotifier("Target sanitization completed successfully");
+                // A run whose read-back failed still returns its certificate, marked FAILED.
+                _toastNotifier(certificate.Status.StartsWith("SUCCESS", StringComparison.Ordinal)
+                    ? "Target sanitization completed successfully"
+                    : $"Sanitization finished: {certificate.Status}");
             }
             else
             {

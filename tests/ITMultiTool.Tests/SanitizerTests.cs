@@ -54,6 +54,17 @@ public class SanitizerTests : IDisposable
         Assert.Equal(5000, cert.BytesOverwritten);
         Assert.Equal(DateTimeKind.Utc, cert.EndTime.Kind);
         Assert.InRange(cert.StartTime, DateTime.UtcNow.AddMinutes(-1), cert.EndTime);
+        Assert.Contains("SHA-256 Checksum Verified", cert.ToFormattedReport());
+        Assert.Contains("rendered irrecoverable", cert.ToFormattedReport());
+    }
+
+    [Fact]
+    public void Report_OfAFailedWipe_ClaimsNeitherVerificationNorErasure()
+    {
+        var report = new SanitizationCertificate { Status = "FAILED / VERIFICATION MISMATCH" }.ToFormattedReport();
+
+        Assert.DoesNotContain("Checksum Verified", report);
+        Assert.DoesNotContain("irrecoverable", report);
     }
 
     [Fact]
