@@ -135,7 +135,7 @@ namespace ITMultiTool.Services
                     resourceStream.CopyTo(fileStream);
                 }
             }
-            catch (IOException) when (File.Exists(targetPath)) 
+            catch (IOException) when (File.Exists(targetPath) && new FileInfo(targetPath).Length == resourceStream.Length)
             {
                 // Some other concurrent process wrote it successfully first!
             }
@@ -259,8 +259,10 @@ namespace ITMultiTool.Services
             if (string.IsNullOrWhiteSpace(targetPath)) return results;
 
             // Surrounding quotes are removed first so the path can be re-quoted exactly once in
-            // the arguments.
+            // the arguments. Trailing backslashes are doubled, or the last one would escape the
+            // closing quote.
             string escapedPath = targetPath.Trim().Trim('"');
+            escapedPath += new string('\\', escapedPath.Length - escapedPath.TrimEnd('\\').Length);
             string args = $"-nobanner -u \"{escapedPath}\"";
 
             var result = await RunCliToolAsync("handle64.exe", args, ct).ConfigureAwait(false);

@@ -53,6 +53,19 @@ public sealed class SysinternalsTests : IDisposable
     }
 
     [Fact]
+    public async Task FindLockedHandles_HandsAFolderPathToTheToolWithItsTrailingBackslash()
+    {
+        string received = Path.Combine(ToolFolder, "handle-path.txt");
+        string tool = Path.Combine(ToolFolder, "handle64.exe");
+        _written.AddRange([tool, received]);
+        TestEnvironment.WriteShellScript(tool, $"printf '%s' \"$4\" > '{received}'");
+
+        await _service.FindLockedHandlesAsync("C:\\Temp\\");
+
+        Assert.Equal("C:\\Temp\\", File.ReadAllText(received));
+    }
+
+    [Fact]
     public async Task ScanBinary_OnAMissingFile_SaysFileNotFound()
     {
         var result = await _service.ScanBinaryAsync(Path.Combine(ToolFolder, "missing.exe"));
