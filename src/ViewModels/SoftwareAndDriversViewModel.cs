@@ -176,9 +176,17 @@ public partial class SoftwareAndDriversViewModel : ObservableObject
             {
                 sb.AppendLine($"\"{EscapeCsv(p.DisplayName)}\",\"{EscapeCsv(p.Version)}\",\"{EscapeCsv(p.Publisher)}\",\"{EscapeCsv(p.InstallDate)}\",\"{EscapeCsv(p.Architecture)}\"");
             }
-            // Errors from the write, such as a locked file or missing access, are not caught here.
-            System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            _toastNotifier($"Exported {_allPrograms.Count} apps to CSV");
+            // Errors from the write, such as a locked file or missing access, end in a toast
+            // rather than propagating out of the command.
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                _toastNotifier($"Exported {_allPrograms.Count} apps to CSV");
+            }
+            catch (Exception ex)
+            {
+                _toastNotifier($"Export failed: {ex.Message}");
+            }
         }
     }
 
@@ -206,8 +214,15 @@ public partial class SoftwareAndDriversViewModel : ObservableObject
                 // escaping.
                 sb.AppendLine($"\"{EscapeCsv(d.PublishedName)}\",\"{EscapeCsv(d.OriginalName)}\",\"{EscapeCsv(d.ClassName)}\",\"{EscapeCsv(d.ProviderName)}\",\"{EscapeCsv(d.DriverVersion)}\",\"{EscapeCsv(d.DriverDate)}\",\"{d.IsSigned}\"");
             }
-            System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
-            _toastNotifier($"Exported {_allDrivers.Count} drivers to CSV");
+            try
+            {
+                System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                _toastNotifier($"Exported {_allDrivers.Count} drivers to CSV");
+            }
+            catch (Exception ex)
+            {
+                _toastNotifier($"Export failed: {ex.Message}");
+            }
         }
     }
 
