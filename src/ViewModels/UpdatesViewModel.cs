@@ -25,6 +25,7 @@ public partial class UpdatesViewModel : ObservableObject
     private readonly System.Diagnostics.Stopwatch _wingetStopwatch = new();
     private readonly DispatcherTimer _elapsedTimer;
     private readonly DispatcherTimer _wingetElapsedTimer;
+    private bool _isOnlineScan;
 
     [ObservableProperty]
     private string _osSummary = "Loading OS info...";
@@ -74,10 +75,11 @@ public partial class UpdatesViewModel : ObservableObject
         // ends therefore leaves the final status alone.
         _elapsedTimer.Tick += (s, e) =>
         {
-            // The text always says "online", even during the cached scan started on load, since
-            // the timer runs for both kinds of scan.
+            // The timer runs for both kinds of scan, so the text names the one in flight.
             if (IsScanning)
-                ScanStatusText = $"Scanning online ({_stopwatch.Elapsed.TotalSeconds:F0}s elapsed)...";
+                ScanStatusText = _isOnlineScan
+                    ? $"Scanning online ({_stopwatch.Elapsed.TotalSeconds:F0}s elapsed)..."
+                    : $"Checking cached Windows Updates ({_stopwatch.Elapsed.TotalSeconds:F0}s elapsed)...";
         };
         _wingetElapsedTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _wingetElapsedTimer.Tick += (s, e) =>
@@ -164,9 +166,11 @@ public partial class UpdatesViewModel : ObservableObject
             {
                 var result = await _wingetService.ScanUpgradesAsync(progress, token);
                 // Invoke blocks the pool thread until the UI has applied the result, so the
-                // stopwatch and timer stop in the same dispatcher turn as the list refresh.
+                // stopwatch and timer stop in the same dispatcher turn as the list refresh. A
+                // cancelled check applies nothing, so it cannot overwrite a newer check's state.
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    if (token.IsCancellationRequested) return;
                     WingetApps.Clear();
                     foreach (var app in result.Apps)
                         WingetApps.Add(app);
@@ -183,6 +187,7 @@ public partial class UpdatesViewModel : ObservableObject
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    if (token.IsCancellationRequested) return;
                     IsWingetScanning = false;
                     _wingetStopwatch.Stop();
                     _wingetElapsedTimer.Stop();
@@ -209,8 +214,8 @@ public partial class UpdatesViewModel : ObservableObject
     public async Task UpdateAllWingetAsync()
     {
         // An empty list returns before the confirmation, so the dialog never offers to update
-        // nothing.
-        if (IsWingetUpdating || WingetApps.Count == 0) return;
+        // nothing. A running check would clear WingetApps while the loop enumerates it.
+        if (IsWingetUpdating || IsWingetScanning || WingetApps.Count == 0) return;
 
         var result = MessageBox.Show(
             "This will update all apps listed above via winget. Apps may close while they update, and some may ask for admin permission. This can take several minutes.\n\nDo you want to proceed?",
@@ -296,13 +301,14 @@ public partial class UpdatesViewModel : ObservableObject
     private void RunScan(bool online)
     {
         // Cancelling the previous scan first means only the newest token is live. An older search
-        // that finishes late still reaches the dispatcher block, because nothing here re-checks
-        // its token.
+        // that finishes late finds its token cancelled in the dispatcher block and applies
+        // nothing.
         _scanCts?.Cancel();
         _scanCts = new CancellationTokenSource();
         var token = _scanCts.Token;
 
         IsScanning = true;
+        _isOnlineScan = online;
         _stopwatch.Restart();
         _elapsedTimer.Start();
         ScanStatusText = online
@@ -323,6 +329,7 @@ public partial class UpdatesViewModel : ObservableObject
                 // update is silently dropped then.
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    if (token.IsCancellationRequested) return;
                     UpdateInfo = result;
                     IsScanning = false;
                     _stopwatch.Stop();
@@ -335,6 +342,7 @@ public partial class UpdatesViewModel : ObservableObject
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    if (token.IsCancellationRequested) return;
                     UpdateInfo = WindowsUpdateInfo.CreateUnknown(ex.Message);
                     IsScanning = false;
                     _stopwatch.Stop();
