@@ -186,9 +186,9 @@ public class InventoryService : IInventoryService
                             }
                             else if (line.StartsWith("Signer Name", StringComparison.OrdinalIgnoreCase))
                             {
-                                // Any non-empty signer text counts as signed, including the
-                                // "Unknown" returned for a blank value.
-                                currentDriver.IsSigned = !string.IsNullOrEmpty(GetValueAfterColon(line));
+                                // Any signer text counts as signed, except the blank value and
+                                // the "Unknown" returned for it.
+                                currentDriver.IsSigned = GetValueAfterColon(line) is not ("" or "Unknown");
                             }
                         }
                     }

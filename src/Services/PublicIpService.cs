@@ -64,9 +64,10 @@ namespace ITMultiTool.Services
                         }
                     }
                 }
-                catch
+                catch when (!cancellationToken.IsCancellationRequested)
                 {
-                    // Ignore and try the next fallback service
+                    // Ignore and try the next fallback service; the caller's own cancel propagates
+                    // and leaves the previous result in place.
                 }
             }
 

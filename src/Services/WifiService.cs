@@ -234,10 +234,11 @@ namespace ITMultiTool.Services
 
             return phyType switch
             {
-                7 => "5 GHz (802.11ac)",
-                8 => "6 GHz / 5 GHz (802.11ax)",
-                4 => "2.4 GHz (802.11g)",
-                6 => "2.4 GHz / 5 GHz (802.11n)",
+                8 => "5 GHz (802.11ac)",
+                10 => "6 GHz / 5 GHz (802.11ax)",
+                4 => "5 GHz (802.11a)",
+                6 => "2.4 GHz (802.11g)",
+                7 => "2.4 GHz / 5 GHz (802.11n)",
                 _ => "Unknown"
             };
         }
