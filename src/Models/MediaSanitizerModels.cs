@@ -120,8 +120,8 @@ namespace ITMultiTool.Models
             // EndTime is labelled UTC but formatted as-is, so it must already hold a UTC value for
             // the label to be true. The checksum and erasure claims are made only for a success
             // that carries a digest, so a failed run's report cannot read as a certificate.
-            bool verified = Status == "SUCCESS / VERIFIED" && !string.IsNullOrEmpty(VerificationHash);
             bool succeeded = Status.StartsWith("SUCCESS", StringComparison.Ordinal) && !string.IsNullOrEmpty(VerificationHash);
+            bool verified = succeeded && Status == "SUCCESS / VERIFIED";
             return $@"======================================================================
                 CERTIFICATE OF SANITIZATION
 ======================================================================
