@@ -416,9 +416,9 @@ namespace ITMultiTool.ViewModels
                 // Exit code 1223 is reported as "Cancelled" rather than "Failed", so declining the
                 // elevation prompt does not read as a failed action; any other non-success code
                 // stays "Failed".
-                LastActionResult = cmdResult.Success ? "Success" : (cmdResult.ExitCode == 1223 ? "Cancelled" : "Failed");
+                LastActionResult = cmdResult.Success ? "Success" : (cmdResult.ExitCode == ElevatedRunner.ErrorCancelled ? "Cancelled" : "Failed");
                 LastActionMessage = cmdResult.Message;
-                _toastNotifier(cmdResult.Success ? "IP address released & renewed" : (cmdResult.ExitCode == 1223 ? "Action cancelled" : "Release/Renew failed"));
+                _toastNotifier(cmdResult.Success ? "IP address released & renewed" : (cmdResult.ExitCode == ElevatedRunner.ErrorCancelled ? "Action cancelled" : "Release/Renew failed"));
             }
             catch (Exception ex)
             {
@@ -463,9 +463,9 @@ namespace ITMultiTool.ViewModels
                 var cmdResult = await _quickActionService.RestartAdapterAsync(SelectedAdapter);
                 // Same 1223 mapping as the release/renew path: a declined elevation shows as
                 // "Cancelled", anything else unsuccessful as "Failed".
-                LastActionResult = cmdResult.Success ? "Success" : (cmdResult.ExitCode == 1223 ? "Cancelled" : "Failed");
+                LastActionResult = cmdResult.Success ? "Success" : (cmdResult.ExitCode == ElevatedRunner.ErrorCancelled ? "Cancelled" : "Failed");
                 LastActionMessage = cmdResult.Message;
-                _toastNotifier(cmdResult.Success ? $"Adapter '{SelectedAdapter}' restarted" : (cmdResult.ExitCode == 1223 ? "Action cancelled" : "Restart adapter failed"));
+                _toastNotifier(cmdResult.Success ? $"Adapter '{SelectedAdapter}' restarted" : (cmdResult.ExitCode == ElevatedRunner.ErrorCancelled ? "Action cancelled" : "Restart adapter failed"));
             }
             catch (Exception ex)
             {
