@@ -92,8 +92,7 @@ namespace ITMultiTool.Services
 
             try
             {
-                uint negotiatedVersion;
-                int openResult = WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out negotiatedVersion, out clientHandle);
+                int openResult = WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out _, out clientHandle);
                 if (openResult != 0 || clientHandle == IntPtr.Zero)
                 {
                     return new WifiStatus { IsConnected = false };
